@@ -9,7 +9,7 @@ using Rhino.DocObjects.Tables;
 
 namespace Rhino;
 
-public enum UnitSystem { Millimeters = 2, Centimeters = 3, Meters = 4, Inches = 8, Feet = 9 }
+public enum UnitSystem { Millimeters = 2, Meters = 4, Inches = 8 }
 
 public static class RhinoMath
 {
@@ -21,9 +21,7 @@ public static class RhinoMath
   static double Metres(UnitSystem u) => u switch
   {
     UnitSystem.Millimeters => 0.001,
-    UnitSystem.Centimeters => 0.01,
     UnitSystem.Inches => 0.0254,
-    UnitSystem.Feet => 0.3048,
     _ => 1,
   };
 }
