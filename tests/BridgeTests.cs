@@ -42,6 +42,14 @@ public class BridgeTests : Host
     Assert.Equal(scripts, view.WebView.Scripts.Count);
 
     var id = Doc.Objects.Single().Id;
+    // A copy or paste keeps the tag but is not the link.
+    var copy = Doc.Objects.Add(Doc.Objects.Single().Geometry.Duplicate(), Doc.Objects.Single().Attributes.Duplicate());
+    Doc.Objects.Replace(copy, Doc.Objects.FindId(copy).Geometry.Duplicate());
+    Page("pull", new { since = 0 });
+    Assert.Equal(scripts, view.WebView.Scripts.Count);
+    Assert.Equal(id, Sync.LiveId);
+    Doc.Objects.Delete(copy, true);
+
     var tri = new Mesh();
     tri.Vertices.AddRange(new[] { new Point3d(0, 0, 0), new Point3d(25.4, 0, 0), new Point3d(0, 0, 25.4) });
     tri.Faces.AddFace(0, 1, 2);

@@ -100,6 +100,12 @@ public class CommandTests : Host
     Assert.Contains("v 1 0 -1\n", obj);    // (25.4, 25.4, 0) mm, Z-up
 
     Doc.Objects.UnselectAll();
+    var live = Doc.Objects.First();
+    Doc.Objects.Select(Doc.Objects.Add(live.Geometry, live.Attributes));   // a copy keeps the tag
+    Assert.True(Run("TopModImport"));
+    Assert.Equal(8, ObjConvert.Parse(Sync.Pull(1).Value.obj).Verts.Count);
+
+    Doc.Objects.UnselectAll();
     Doc.Objects.Select(Doc.Objects.AddMesh(new Mesh(), null));
     Assert.False(Run("TopModImport"));
     Assert.Contains("Nothing convertible was selected.", Out.ToString());

@@ -181,7 +181,7 @@ namespace TopModRhinoLink
             _replacing = false;
 
             // a brand-new object is never the link — that stays explicit (import/bake)
-            if (!samePair && !IsLive(e.TheObject)) return;
+            if (!samePair) return;
 
             GeometryBase geo = e.TheObject?.Geometry;
             if (geo == null) return;
@@ -455,13 +455,13 @@ namespace TopModRhinoLink
             return null;
         }
 
-        // By Guid OR by tag (recovers after a document save/reload, or if the
-        // object id changed some other way).
+        // By Guid, or by tag while no Guid is held (recovers after a document
+        // save/reload, or if the object id changed some other way). A copy keeps the tag.
         bool IsLive(RhinoObject o)
         {
             if (o == null) return false;
             if (o.Id == _liveId) return true;
-            return o.Attributes.GetUserString(TagKey) == "1";
+            return _liveId == Guid.Empty && o.Attributes.GetUserString(TagKey) == "1";
         }
 
         // idempotent "A::B::C" layer-tree builder

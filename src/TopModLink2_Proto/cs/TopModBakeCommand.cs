@@ -78,7 +78,7 @@ namespace TopModRhinoLink
 
                 // skip the live object itself — it is already in TopMod
                 if (objRef.Object() != null &&
-                    objRef.Object().Attributes.GetUserString(LiveSync.TagKey) == "1")
+                    objRef.Object().Id == TopModLinkPlugIn.Instance.Sync.FindLive(doc)?.Id)
                 {
                     RhinoApp.WriteLine("Skipping the live TopMod object (it is already in TopMod).");
                     continue;
