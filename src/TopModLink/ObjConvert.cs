@@ -256,23 +256,23 @@ public static class ObjConvert
 
     foreach (var face in brep.Faces)
     {
-      Polyline plane = null;
+      Polyline outline = null;
       if (face.Loops.Count == 1)
       {
         var crv = face.OuterLoop.To3dCurve();
         if (crv != null && crv.IsClosed && crv.TryGetPolyline(out var pl) && pl.Count >= 4)
-          plane = pl;
+          outline = pl;
       }
-      if (plane == null) { curvedFaces.Add(face); continue; }
+      if (outline == null) { curvedFaces.Add(face); continue; }
 
-      int n = plane.Count - 1;
+      int n = outline.Count - 1;
       var rawPts = new List<Point3d>(n);
-      for (int i = 0; i < n; i++) rawPts.Add(plane[i]);
+      for (int i = 0; i < n; i++) rawPts.Add(outline[i]);
 
       // Outward test: compare polygon winding normal against the surface normal.
       var pnrm = PolygonNormal(rawPts, n);
-      var bbMid = plane.CenterPoint();
-      face.ClosestPoint(bbMid, out double u, out double v);
+      var center = outline.CenterPoint();
+      face.ClosestPoint(center, out double u, out double v);
       var snrm = face.NormalAt(u, v);
       if (face.OrientationIsReversed) snrm.Reverse();
       if (pnrm * snrm < 0) rawPts.Reverse();
