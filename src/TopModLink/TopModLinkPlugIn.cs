@@ -96,8 +96,7 @@ public class TopModLinkPlugIn : PlugIn
     catch { }
     if (rhwText != null)
     {
-      var dir = AppFolder;
-      var rhwPath = System.IO.Path.Combine(dir, "TopMod.rhw");
+      var rhwPath = System.IO.Path.Combine(AppFolder, "TopMod.rhw");
       System.IO.File.WriteAllText(rhwPath, rhwText);
       if (!Settings.GetBool("LayoutImported", false))
       {
